@@ -637,7 +637,7 @@ internal sealed class AfterimageSystem
         }
 
         UnityEngine.Material? material = MaterialFactory.Create("Afterimage", GhostBlend,
-            new Color(1f, 1f, 1f, 0f), 4550, toneMap: false, softParticles: false);
+            new Color(1f, 1f, 1f, 0f), 4550, cullOff: false, alwaysOnTop: false);
         if (material == null)
         {
             return null;
@@ -910,8 +910,8 @@ internal sealed class AfterimageSystem
                 GhostBlend,
                 new Color(1f, 1f, 1f, 0f),
                 4550,
-                toneMap: false,
-                softParticles: false);
+                cullOff: false,
+                alwaysOnTop: false);
             snapshot.ItemMaterialGeneration = MaterialFactory.Generation;
         }
         if (snapshot.ItemMaterial == null)

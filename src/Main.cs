@@ -1,6 +1,9 @@
 using BoneLib;
 using MelonLoader;
 
+[assembly: MelonInfo(typeof(SandevistanFX.Main), SandevistanFX.BuildInfo.Name, SandevistanFX.BuildInfo.Version, SandevistanFX.BuildInfo.Author)]
+[assembly: MelonGame("Stress Level Zero", "BONELAB")]
+
 namespace SandevistanFX;
 
 /// <summary>

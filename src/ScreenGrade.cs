@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using Il2CppInterop.Runtime;
 using UnityEngine;
+using Object = UnityEngine.Object;
 
 namespace SandevistanFX
 {
