@@ -16,8 +16,12 @@ using Object = UnityEngine.Object;
 /// </summary>
 public sealed class Game : IDisposable
 {
-    private static readonly Shader Unlit = new("Universal Render Pipeline/Unlit");
-    private static readonly Shader Ui = new("UI/Default");
+    /// <summary>The game's shaders exist before any mod starts.</summary>
+    static Game()
+    {
+        _ = new Shader("Universal Render Pipeline/Unlit");
+        _ = new Shader("UI/Default");
+    }
 
     private readonly StringWriter _log = new();
     private readonly TextWriter _console = Console.Out;
@@ -68,6 +72,16 @@ public sealed class Game : IDisposable
         {
             Thread.Sleep(15);
             Loader.Frame(Mod);
+        }
+    }
+
+    /// <summary>Frames in which the whole player moves by the given step.</summary>
+    public void Walk(int frames, float step = 0.1f)
+    {
+        for (int i = 0; i < frames; i++)
+        {
+            Scene.Rig.transform.position = Scene.Rig.transform.position + new Vector3(step, 0f, 0f);
+            Frames();
         }
     }
 
