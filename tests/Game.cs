@@ -29,7 +29,7 @@ public sealed class Game : IDisposable
     public readonly MelonMod Mod;
     public PlayerScene Scene = null!;
 
-    /// <summary>Starts with the given "Name = value" lines in the file, or with no file at all.</summary>
+    /// <summary>Starts with the given "Name = value" lines in the file, after the defaults above.</summary>
     public Game(params string[] settings) : this(true, settings)
     {
     }
@@ -37,12 +37,14 @@ public sealed class Game : IDisposable
     public Game(bool menu, string[] settings, bool withDefaults = true)
     {
         MelonPreferences.FilePath = Prefs;
+        if (withDefaults)
+        {
+            settings = new[] { "ConfigVersion = 3", "FadeInTime = 0", "FadeOutTime = 0", "ActivationFlash = 0", "AfterimageLifetime = 10" }
+                .Concat(settings).ToArray();
+        }
         if (settings.Length > 0)
         {
-            var defaults = withDefaults
-                ? new[] { "ConfigVersion = 3", "FadeInTime = 0", "FadeOutTime = 0", "ActivationFlash = 0", "AfterimageLifetime = 10" }
-                : Array.Empty<string>();
-            File.WriteAllLines(Prefs, new[] { "[SandevistanFX]" }.Concat(defaults).Concat(settings));
+            File.WriteAllLines(Prefs, settings.Prepend("[SandevistanFX]"));
         }
         Console.SetOut(_log);
         Time.timeScale = 1f;

@@ -8,7 +8,7 @@ public class SettingsTests
     [Fact]
     public void FirstStartRegistersEverySettingWithItsDefault()
     {
-        using var game = new Game();
+        using var game = new Game(true, Array.Empty<string>(), withDefaults: false);
 
         Assert.IsType<Main>(game.Mod);
         var lines = File.ReadAllLines(game.Prefs);
