@@ -145,42 +145,45 @@ namespace BoneLib.BoneMenu
     }
 
     /// <summary>Steps by Increment within MinValue..MaxValue.</summary>
-    public sealed class FloatElement : ValueElement<float>
+    public abstract class RangeElement<T> : ValueElement<T> where T : struct, IConvertible
     {
-        public FloatElement(string name, Color color, float value, float increment, float minValue, float maxValue,
-            Action<float> callback) : base(name, color, value, callback)
+        protected RangeElement(string name, Color color, T value, T increment, T minValue, T maxValue,
+            Action<T> callback) : base(name, color, value, callback)
         {
             Increment = increment;
             MinValue = minValue;
             MaxValue = maxValue;
         }
 
-        public float Increment { get; }
-        public float MinValue { get; }
-        public float MaxValue { get; }
+        public T Increment { get; }
+        public T MinValue { get; }
+        public T MaxValue { get; }
 
-        public void Increase() => Set(Math.Min(MaxValue, Value + Increment));
+        public void Increase() => Step(1);
 
-        public void Decrease() => Set(Math.Max(MinValue, Value - Increment));
+        public void Decrease() => Step(-1);
+
+        private void Step(int sign)
+        {
+            double next = Convert.ToDouble(Value) + sign * Convert.ToDouble(Increment);
+            next = Math.Clamp(next, Convert.ToDouble(MinValue), Convert.ToDouble(MaxValue));
+            Set((T)Convert.ChangeType(next, typeof(T)));
+        }
     }
 
-    /// <summary>Steps by Increment within MinValue..MaxValue.</summary>
-    public sealed class IntElement : ValueElement<int>
+    public sealed class FloatElement : RangeElement<float>
+    {
+        public FloatElement(string name, Color color, float value, float increment, float minValue, float maxValue,
+            Action<float> callback) : base(name, color, value, increment, minValue, maxValue, callback)
+        {
+        }
+    }
+
+    public sealed class IntElement : RangeElement<int>
     {
         public IntElement(string name, Color color, int value, int increment, int minValue, int maxValue,
-            Action<int> callback) : base(name, color, value, callback)
+            Action<int> callback) : base(name, color, value, increment, minValue, maxValue, callback)
         {
-            Increment = increment;
-            MinValue = minValue;
-            MaxValue = maxValue;
         }
-
-        public int Increment { get; }
-        public int MinValue { get; }
-        public int MaxValue { get; }
-
-        public void Increase() => Set(Math.Min(MaxValue, Value + Increment));
-
-        public void Decrease() => Set(Math.Max(MinValue, Value - Increment));
     }
 }
