@@ -59,7 +59,7 @@ namespace UnityEngine
             Live.Remove(this);
         }
 
-        internal static IEnumerable<T> LiveOf<T>() => Live.OfType<T>().ToArray();
+        internal static T[] LiveOf<T>() => Live.OfType<T>().ToArray();
 
         private static bool IsNull(Object? obj) => obj is null || obj._destroyed;
 
@@ -78,7 +78,7 @@ namespace UnityEngine
 
     public static class Resources
     {
-        public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.LiveOf<T>().ToArray();
+        public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.LiveOf<T>();
     }
 
     public sealed class GameObject : Object
