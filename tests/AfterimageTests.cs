@@ -115,8 +115,8 @@ public class AfterimageTests
 
         Hooking.UnloadLevel();
         Assert.Same(original, scene.Body.sharedMaterials[0]);
-        Assert.Empty(Resources.FindObjectsOfTypeAll<GameObject>().Where(o => o.name.Contains("SandevistanFX")));
-        Assert.Empty(Resources.FindObjectsOfTypeAll<Material>().Where(o => o.name.Contains("SandevistanFX")));
+        Assert.DoesNotContain(Resources.FindObjectsOfTypeAll<GameObject>(), o => o.name.Contains("SandevistanFX"));
+        Assert.DoesNotContain(Resources.FindObjectsOfTypeAll<Material>(), o => o.name.Contains("SandevistanFX"));
     }
 
     [Fact]
