@@ -98,9 +98,9 @@ namespace MelonLoader
             {
                 var line = raw.Trim();
                 int eq = line.IndexOf('=');
-                if (line.StartsWith("[") && line.EndsWith("]"))
+                if (Heading(line) is string heading)
                 {
-                    section = line.Substring(1, line.Length - 2).Trim();
+                    section = heading;
                 }
                 else if (section == identifier && eq > 0)
                 {
@@ -109,6 +109,10 @@ namespace MelonLoader
             }
             return values;
         }
+
+        /// <summary>The category a "[Category]" line opens, or null for any other line.</summary>
+        private static string? Heading(string line)
+            => line.StartsWith("[") && line.EndsWith("]") ? line.Substring(1, line.Length - 2).Trim() : null;
 
         /// <summary>Rewrites one category's section and keeps every other section of the file.</summary>
         internal static void WriteSection(string identifier, IEnumerable<string> lines)
@@ -119,10 +123,9 @@ namespace MelonLoader
                 bool inSection = false;
                 foreach (var raw in File.ReadAllLines(FilePath))
                 {
-                    var line = raw.Trim();
-                    if (line.StartsWith("[") && line.EndsWith("]"))
+                    if (Heading(raw.Trim()) is string heading)
                     {
-                        inSection = line.Substring(1, line.Length - 2).Trim() == identifier;
+                        inSection = heading == identifier;
                     }
                     if (!inSection)
                     {
