@@ -77,12 +77,9 @@ namespace BoneLib.BoneMenu
         protected Element(string name, Color color)
         {
             ElementName = name;
-            ElementColor = color;
         }
 
         public string ElementName { get; }
-
-        public Color ElementColor { get; }
     }
 
     public sealed class Page : Element
