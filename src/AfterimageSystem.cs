@@ -415,7 +415,7 @@ internal sealed class AfterimageSystem
         {
             return 1;
         }
-        return value > 100 ? 100 : value;
+        return value > Settings.MaxCountLimit ? Settings.MaxCountLimit : value;
     }
 
     /// <summary>
@@ -637,7 +637,7 @@ internal sealed class AfterimageSystem
         }
 
         UnityEngine.Material? material = MaterialFactory.Create("Afterimage", GhostBlend,
-            new Color(1f, 1f, 1f, 0f), 4550, cullOff: false, alwaysOnTop: false);
+            new Color(1f, 1f, 1f, 0f), RenderOrder.Afterimage, cullOff: false, alwaysOnTop: false);
         if (material == null)
         {
             return null;
@@ -909,7 +909,7 @@ internal sealed class AfterimageSystem
                 "Afterimage Item",
                 GhostBlend,
                 new Color(1f, 1f, 1f, 0f),
-                4550,
+                RenderOrder.Afterimage,
                 cullOff: false,
                 alwaysOnTop: false);
             snapshot.ItemMaterialGeneration = MaterialFactory.Generation;

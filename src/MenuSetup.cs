@@ -45,7 +45,7 @@ internal static class MenuSetup
         afterimages.CreateFloat("Opacity", normal, Settings.AfterimageOpacity.Value, 0.05f, 0.05f, 1f, (float v) => Settings.Set(Settings.AfterimageOpacity, v));
         afterimages.CreateFloat("Rainbow Speed", normal, Settings.AfterimageHueSpeed.Value, 0.05f, 0f, 2f, (float v) => Settings.Set(Settings.AfterimageHueSpeed, v));
         afterimages.CreateFloat("Saturation", normal, Settings.AfterimageSaturation.Value, 0.05f, 0f, 1f, (float v) => Settings.Set(Settings.AfterimageSaturation, v));
-        afterimages.CreateInt("Max Count", normal, Settings.AfterimageMaxCount.Value, 5, 5, 100, (int v) => Settings.Set(Settings.AfterimageMaxCount, v));
+        afterimages.CreateInt("Max Count", normal, Settings.AfterimageMaxCount.Value, 5, 5, Settings.MaxCountLimit, (int v) => Settings.Set(Settings.AfterimageMaxCount, v));
         afterimages.CreateBool("Include Items", normal, Settings.AfterimageIncludeItems.Value, (bool v) => Settings.Set(Settings.AfterimageIncludeItems, v));
         // Additive changes the blend mode of the after-image materials, which can only be set when
         // a material is built, so they are rebuilt as well.

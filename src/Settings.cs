@@ -81,7 +81,7 @@ namespace SandevistanFX
                 description: "Rainbow afterimages while slow-mo is on.");
             AfterimageInterval = _category.CreateEntry("AfterimageInterval", 0.06f,
                 description: "Seconds (real time) between afterimages.");
-            AfterimageLifetime = _category.CreateEntry("AfterimageLifetime", 3.0f,
+            AfterimageLifetime = _category.CreateEntry("AfterimageLifetime", DefaultLifetime,
                 description: "Seconds (real time) each afterimage stays before disappearing instantly (no fade).");
             AfterimageOpacity = _category.CreateEntry("AfterimageOpacity", 0.5f,
                 description: "0-1. Opacity of each afterimage (constant until it disappears).");
