@@ -1244,11 +1244,11 @@ internal sealed class AfterimageSystem
             {
                 return false;
             }
-            if ((IntPtr)PointerOf(source!.sharedMesh) != part.MeshKey)
+            if (PointerOf(source!.sharedMesh) != part.MeshKey)
             {
                 return false;
             }
-            if ((IntPtr)PointerOf(source.rootBone) != part.RootKey)
+            if (PointerOf(source.rootBone) != part.RootKey)
             {
                 return false;
             }
@@ -1259,7 +1259,7 @@ internal sealed class AfterimageSystem
             }
             for (int b = 0; b < part.BoneKeys.Length; b++)
             {
-                if ((IntPtr)PointerOf(bones[b]) != part.BoneKeys[b])
+                if (PointerOf(bones[b]) != part.BoneKeys[b])
                 {
                     return false;
                 }
@@ -1273,7 +1273,7 @@ internal sealed class AfterimageSystem
             {
                 return false;
             }
-            if ((IntPtr)PointerOf(part.Filter!.sharedMesh) != part.MeshKey)
+            if (PointerOf(part.Filter!.sharedMesh) != part.MeshKey)
             {
                 return false;
             }
@@ -1813,20 +1813,20 @@ internal sealed class AfterimageSystem
         {
             var pose = new PlayerPose
             {
-                Eye = ((UnityEngine.Component)camera).transform.position
+                Eye = camera.transform.position
             };
             pose.Body = BodyReference(pose.Eye);
 
             Il2CppSLZ.Marrow.Hand? left = Player.LeftHand;
             if (FxMath.Alive(left))
             {
-                pose.LeftHand = ((UnityEngine.Component)left!).transform.position;
+                pose.LeftHand = left!.transform.position;
                 pose.HasLeftHand = true;
             }
             Il2CppSLZ.Marrow.Hand? right = Player.RightHand;
             if (FxMath.Alive(right))
             {
-                pose.RightHand = ((UnityEngine.Component)right!).transform.position;
+                pose.RightHand = right!.transform.position;
                 pose.HasRightHand = true;
             }
 
