@@ -206,7 +206,7 @@ internal sealed class AfterimageSystem
     {
         HideAll();
         // Drops the profile too, since its ghost pool keeps the old materials.
-        DropProfile(); // the cached profile's ghost pool holds the old materials
+        DropProfile();
     }
 
     private static BlendKind GhostBlend => Settings.AfterimageAdditive.Value ? BlendKind.Additive : BlendKind.Alpha;
